@@ -39,7 +39,7 @@ namespace IrisViewBridge {
             string path = Path.Combine(Root, name);
             return File.Exists(path) ? Json.Deserialize<T>(File.ReadAllText(path, Encoding.UTF8)) : null;
         }
-        public static void Write(string name, object value) { File.WriteAllText(Path.Combine(Root, name), Json.Serialize(value), Encoding.UTF8); }
+        public static void Write(string name, object value) { File.WriteAllText(Path.Combine(Root, name), Json.Serialize(value)); }
         public static long Now() { return DateTimeOffset.UtcNow.ToUnixTimeSeconds(); }
         public static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
         public static string Text(Dictionary<string, object> item, string key) { object value; return item.TryGetValue(key, out value) && value != null ? Convert.ToString(value) : ""; }
@@ -55,15 +55,17 @@ namespace IrisViewBridge {
             try {
                 byte[] bytes = Encoding.UTF8.GetBytes(Json.Serialize(body));
                 using (Stream stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
-                using (var response = (HttpWebResponse)request.GetResponse()) return Answer(response);
+                return Answer(request.GetResponse());
             } catch (WebException e) {
                 Dictionary<string, object> refusal = null;
-                if (e.Response != null) try { refusal = Answer((HttpWebResponse)e.Response); } catch (ArgumentException) { } catch (InvalidOperationException) { }
+                if (e.Response != null) try { refusal = Answer(e.Response); } catch (Exception unread) when (unread is ArgumentException || unread is InvalidOperationException) { }
                 throw new BridgeError(refusal == null ? unreachable : "Refused: " + Text(refusal, "error"));
-            } catch (ArgumentException) { throw new BridgeError("Unexpected answer"); } catch (InvalidOperationException) { throw new BridgeError("Unexpected answer"); }
+            } catch (Exception e) when (e is ArgumentException || e is InvalidOperationException) {
+                throw new BridgeError("Unexpected answer");
+            }
         }
-        private static Dictionary<string, object> Answer(HttpWebResponse response) {
-            using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) {
+        private static Dictionary<string, object> Answer(WebResponse response) {
+            using (response) using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) {
                 var answer = Json.DeserializeObject(reader.ReadToEnd()) as Dictionary<string, object>;
                 if (answer == null) throw new InvalidOperationException();
                 return answer;
@@ -174,7 +176,9 @@ namespace IrisViewBridge {
             try {
                 var request = Files.Json.DeserializeObject(new StreamReader(Console.OpenStandardInput(), Encoding.UTF8).ReadLine() ?? "") as Dictionary<string, object>;
                 if (request == null) throw new BridgeError("The request could not be read.");
-                reply = new { ok = true, data = Answer(Files.Text(request, "action"), request.ContainsKey("values") ? request["values"] as Dictionary<string, object> ?? new Dictionary<string, object>() : new Dictionary<string, object>()) };
+                object values;
+                request.TryGetValue("values", out values);
+                reply = new { ok = true, data = Answer(Files.Text(request, "action"), values as Dictionary<string, object> ?? new Dictionary<string, object>()) };
             } catch (BridgeError e) {
                 reply = new { ok = false, error = e.Message };
             } catch (Exception) {
@@ -216,7 +220,7 @@ namespace IrisViewBridge {
                 case "health": {
                     var status = Files.Read<Dictionary<string, object>>("status.json");
                     if (status == null) return new { blueIris = "Not checked yet", relay = "Not checked yet", ageSeconds = (long?)null };
-                    return new { blueIris = Files.Text(status, "blueIris"), relay = Files.Text(status, "relay"), ageSeconds = (long?)Math.Max(0, Files.Now() - Convert.ToInt64(status["time"])) };
+                    return new { blueIris = Files.Text(status, "blueIris"), relay = Files.Text(status, "relay"), ageSeconds = Math.Max(0, Files.Now() - Convert.ToInt64(status["time"])) };
                 }
                 default:
                     throw new BridgeError("Unknown request: " + action);
