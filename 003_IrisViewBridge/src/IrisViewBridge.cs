@@ -46,10 +46,10 @@ namespace IrisViewBridge {
 
         /// <summary>
         /// POSTs one JSON object and returns the JSON object that answers it. A server that cannot be reached, or
-        /// that answers with something else, becomes a BridgeError with the given reasons; an error status keeps the
+        /// that answers with something else, becomes a BridgeError with a short reason; an error status keeps the
         /// server's own "error" text.
         /// </summary>
-        public static Dictionary<string, object> Post(Uri url, object body, string unreachable) {
+        public static Dictionary<string, object> Post(Uri url, object body) {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST"; request.ContentType = "application/json"; request.Timeout = 10000;
             try {
@@ -59,7 +59,7 @@ namespace IrisViewBridge {
             } catch (WebException e) {
                 Dictionary<string, object> refusal = null;
                 if (e.Response != null) try { refusal = Answer(e.Response); } catch (Exception unread) when (unread is ArgumentException || unread is InvalidOperationException) { }
-                throw new BridgeError(refusal == null ? unreachable : "Refused: " + Text(refusal, "error"));
+                throw new BridgeError(refusal == null ? "Cannot be reached" : "Refused: " + Text(refusal, "error"));
             } catch (Exception e) when (e is ArgumentException || e is InvalidOperationException) {
                 throw new BridgeError("Unexpected answer");
             }
@@ -114,7 +114,7 @@ namespace IrisViewBridge {
             var body = values ?? new Dictionary<string, object>();
             body["cmd"] = command;
             if (session != null) body["session"] = session;
-            return Files.Post(new Uri(connection.biUrl.TrimEnd('/') + "/json"), body, "Cannot be reached");
+            return Files.Post(new Uri(connection.biUrl.TrimEnd('/') + "/json"), body);
         }
     }
 
@@ -126,7 +126,7 @@ namespace IrisViewBridge {
         public static Dictionary<string, object> Call(Connection connection, string path, Dictionary<string, object> values) {
             values["bridgeId"] = connection.bridgeId;
             values["secret"] = connection.secret;
-            return Files.Post(Address(path), values, "Cannot be reached");
+            return Files.Post(Address(path), values);
         }
     }
 
