@@ -36,6 +36,9 @@ namespace IrisViewBridge.Tests {
         public static int Run(string file, string arguments, string directory) {
             using (Process process = Start(file, arguments, directory)) {
                 process.StandardInput.Close();
+                // Both outputs are drained, so a program that prints a lot cannot block on a full pipe.
+                process.StandardOutput.ReadToEndAsync();
+                process.StandardError.ReadToEndAsync();
                 Require(process.WaitForExit(120000), file + " did not end");
                 return process.ExitCode;
             }
