@@ -10,6 +10,9 @@ namespace IrisViewBridge.Tests {
             Assert.Equal(0, Programs.Run("xvfb-run", "-a mono IrisViewBridgeSetup.exe --render " + output, directory));
             Assert.Equal(new[] { "620-0.png", "620-1.png", "620-2.png", "620-3.png", "720-0.png", "720-1.png", "720-2.png", "720-3.png", "760-notices.png", "960-notices.png" },
                 Directory.GetFiles(output).Select(Path.GetFileName).OrderBy(name => name, System.StringComparer.Ordinal));
+            // An empty notice index shows the notices window's unavailable state instead of ending the program.
+            File.WriteAllText(Path.Combine(directory, "NOTICES", "index.json"), "[]");
+            Assert.Equal(0, Programs.Run("xvfb-run", "-a mono IrisViewBridgeSetup.exe --render " + output, directory));
         }
 
         [Fact]

@@ -159,10 +159,11 @@ namespace IrisViewBridge {
             // Filter selects the first component, which raises SelectedIndexChanged and loads its
             // text, so the handler must be attached first.
             try { catalog = NoticeCatalog.Load(directory); Filter(); } catch (Exception ex) {
-                // Only I/O, access, argument and deserializer errors (JavaScriptSerializer throws
-                // ArgumentException or InvalidOperationException on malformed JSON) switch to the
+                // Only I/O, access, argument, deserializer and index errors (JavaScriptSerializer
+                // throws ArgumentException or InvalidOperationException on malformed JSON; Load
+                // throws InvalidDataException on an empty or invalid index) switch to the
                 // unavailable state; anything else is rethrown.
-                if (!(ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException)) throw; search.Enabled = false; components.Enabled = false; selected.Text = "Notices unavailable"; body.Text = "The bundled third-party notice index could not be read. Repair the IrisView Bridge installation to restore the notices."; count.Text = "Notices unavailable";
+                if (!(ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is InvalidOperationException || ex is InvalidDataException)) throw; search.Enabled = false; components.Enabled = false; selected.Text = "Notices unavailable"; body.Text = "The bundled third-party notice index could not be read. Repair the IrisView Bridge installation to restore the notices."; count.Text = "Notices unavailable";
             }
         }
         private void Filter() {
