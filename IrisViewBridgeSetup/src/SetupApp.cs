@@ -4,9 +4,6 @@ using System.IO;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using System.Text;
-using System.ServiceProcess;
-using System.Security.Principal;
-using System.Security.AccessControl;
 using System.Threading;
 
 namespace IrisViewBridge {
@@ -26,7 +23,7 @@ namespace IrisViewBridge {
                 Directory.CreateDirectory(args[1]);
                 using (var form = new SetupForm(true)) {
                     form.Show();
-                    System.Windows.Forms.Application.DoEvents();
+                    Application.DoEvents();
                     // Each page is captured at two client sizes, saved as "<width>-<tab
                     // index>.png", e.g. 620-2.png for the third tab at the narrower size.
                     foreach (Size size in new[] { new Size(720, 740), new Size(620, 640) }) {
@@ -36,7 +33,7 @@ namespace IrisViewBridge {
                             tabs.SelectedIndex = i;
                             // DoEvents lets the newly selected tab lay out and paint before
                             // DrawToBitmap captures it.
-                            System.Windows.Forms.Application.DoEvents();
+                            Application.DoEvents();
                             // The bitmap uses the outer form size, so the capture includes the
                             // title bar and borders.
                             using (var bmp = new Bitmap(form.Width, form.Height)) {
@@ -46,11 +43,11 @@ namespace IrisViewBridge {
                         }
                     }
                 }
-                using (var notices = new NoticesForm(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "NOTICES"))) {
-                    notices.Show(); System.Windows.Forms.Application.DoEvents();
+                using (var notices = new NoticesForm(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NOTICES"))) {
+                    notices.Show(); Application.DoEvents();
                     // The two sizes are the notices window's default and its MinimumSize.
                     foreach (var size in new[] { new Size(960, 680), new Size(760, 520) }) {
-                        notices.ClientSize = size; System.Windows.Forms.Application.DoEvents();
+                        notices.ClientSize = size; Application.DoEvents();
                         using (var bmp = new Bitmap(notices.Width, notices.Height)) { notices.DrawToBitmap(bmp, new Rectangle(Point.Empty, notices.Size)); bmp.Save(Path.Combine(args[1], size.Width + "-notices.png")); }
                     }
                 }
@@ -59,7 +56,7 @@ namespace IrisViewBridge {
             // The Global\ prefix makes the mutex machine-wide, so a second copy is refused even
             // from another user session. The using block keeps it held until Application.Run
             // returns.
-            using (var mutex = new System.Threading.Mutex(true, @"Global\IrisViewBridgeSetup", out first)) {
+            using (var mutex = new Mutex(true, @"Global\IrisViewBridgeSetup", out bool first)) {
                 if (!first) {
                     MessageBox.Show("IrisView Bridge Setup is already open.");
                     return;
@@ -67,8 +64,6 @@ namespace IrisViewBridge {
                 Application.Run(new SetupForm(args.Length == 1 && args[0] == "--preview"));
             }
         }
-
-        private static bool first;
 
         /// <summary>
         /// Depth-first search that returns the first TabControl found, or null when the form has
@@ -131,7 +126,7 @@ namespace IrisViewBridge {
             this.directory = directory;
             Text = "Third-party notices — IrisView Bridge";
             Font = new Font("Segoe UI", 10F);
-            Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+            Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             AutoScaleMode = AutoScaleMode.Dpi; StartPosition = FormStartPosition.CenterParent; ClientSize = new Size(960, 680); MinimumSize = new Size(760, 520); ShowInTaskbar = false;
             TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1, RowCount = 4 };
             root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); root.RowStyles.Add(new RowStyle(SizeType.Absolute, 38)); root.RowStyles.Add(new RowStyle(SizeType.Absolute, 38)); root.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); root.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
